@@ -1,0 +1,7 @@
+namespace ReadinessCheck.Checkers.Interface
+{
+    public interface IAdminFixRequirement
+    {
+        bool RequiresElevationForFix { get; }
+    }
+}

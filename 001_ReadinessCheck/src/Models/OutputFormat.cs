@@ -1,0 +1,7 @@
+namespace ReadinessCheck.Models
+{
+    public enum OutputFormat
+    {
+        Json
+    }
+}

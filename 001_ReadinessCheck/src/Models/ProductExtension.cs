@@ -1,0 +1,8 @@
+namespace ReadinessCheck.Models
+{
+    public enum ProductExtension
+    {
+        WithoutWeb,
+        WithWeb
+    }
+}

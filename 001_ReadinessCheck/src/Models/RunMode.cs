@@ -1,0 +1,9 @@
+namespace ReadinessCheck.Models
+{
+    public enum RunMode
+    {
+        Silent,
+        Gui,
+        Headless
+    }
+}

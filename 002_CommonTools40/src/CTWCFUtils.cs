@@ -193,6 +193,12 @@ namespace CommonTools40 {
             return infos;
         }
 
+        // Mono's System.ServiceModel lacks three of the properties read below: they are read where the runtime has them
+        private static string PropertyText(object element, string name) {
+            System.Reflection.PropertyInfo property = element.GetType().GetProperty(name);
+            return property == null ? "n/a" : property.GetValue(element, null).ToString();
+        }
+
         /// <summary>
         /// To unfold the binding configuration in XML format, much easier to analyse
         /// </summary>
@@ -355,9 +361,9 @@ namespace CommonTools40 {
                         System.ServiceModel.Channels.SecurityBindingElement e = element as System.ServiceModel.Channels.SecurityBindingElement;
                         strTmp = "  <security ";
                         strTmp += String.Format("allowInsecureTransport=\"{0}\", defaultAlgorithmSuite=\"{1}\", enableUnsecuredResponse=\"{2}\", includeTimestamp=\"{3}\", keyEntropyMode=\"{4}\", messageSecurityVersion=\"{5}\", securityHeaderLayout=\"{6}\"",
-                            e.AllowInsecureTransport.ToString(),
+                            PropertyText(e, "AllowInsecureTransport"),
                             e.DefaultAlgorithmSuite.ToString(),
-                            e.EnableUnsecuredResponse.ToString(),
+                            PropertyText(e, "EnableUnsecuredResponse"),
                             e.IncludeTimestamp.ToString(),
                             e.KeyEntropyMode.ToString(),
                             e.MessageSecurityVersion.ToString(),
@@ -373,7 +379,7 @@ namespace CommonTools40 {
                         System.ServiceModel.Channels.TransactionFlowBindingElement e = element as System.ServiceModel.Channels.TransactionFlowBindingElement;
                         strTmp = "  <transactionFlow ";
                         strTmp += String.Format("allowWildcardAction=\"{0}\", transactionProtocol=\"{1}\"",
-                            e.AllowWildcardAction.ToString(),
+                            PropertyText(e, "AllowWildcardAction"),
                             e.TransactionProtocol.ToString()
                             );
 

@@ -92,7 +92,7 @@ namespace SendMail
         {
 
             System.Text.Encoding utf8EncodingVar = Encoding.GetEncoding("utf-8", new EncoderExceptionFallback(), new DecoderExceptionFallback());
-            using (System.IO.StreamReader reader = new StreamReader(fileStream, utf8EncodingVar, true, 1024, true))
+            System.IO.StreamReader reader = new StreamReader(fileStream, utf8EncodingVar, true, 1024); // net40 has no leaveOpen: the reader is not disposed, so the stream stays open
             {
                 try
                 {

@@ -10,11 +10,19 @@ public sealed class ProgramRun
     public string Error { get; private set; } = "";
 
     public static ProgramRun Start(string exeName, string workingDirectory, IDictionary<string, string>? environment, params string[] args)
+        => Run(exeName, workingDirectory, environment, false, args);
+
+    /// <summary>Runs the program as a user who is no administrator (as nobody when the tests run as root).</summary>
+    public static ProgramRun StartUnprivileged(string exeName, params string[] args)
+        => Run(exeName, Path.GetTempPath(), null, Environment.UserName == "root", args);
+
+    private static ProgramRun Run(string exeName, string workingDirectory, IDictionary<string, string>? environment, bool asNobody, string[] args)
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
         var quoted = string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
         var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        var psi = new ProcessStartInfo(onWindows ? exe : "mono", onWindows ? quoted : "\"" + exe + "\" " + quoted)
+        var command = onWindows ? quoted : "\"" + exe + "\" " + quoted;
+        var psi = new ProcessStartInfo(onWindows ? exe : asNobody ? "runuser" : "mono", asNobody ? "-u nobody -- mono " + command : command)
         {
             WorkingDirectory = workingDirectory,
             UseShellExecute = false,

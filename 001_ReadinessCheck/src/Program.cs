@@ -226,7 +226,7 @@ namespace ReadinessCheck
         {
             CliExitCode code = CliExitCode.InvalidArgs;
 
-            if (opt.Output == OutputMode.Json)
+            if (opt.Output == OutputFormat.Json)
             {
                 JsonPrinter.PrintJsonResult(new CliRunPayload
                 {
@@ -245,7 +245,7 @@ namespace ReadinessCheck
         {
             CliExitCode code = CliExitCode.NotAdmin;
 
-            if (opt.Output == OutputMode.Json)
+            if (opt.Output == OutputFormat.Json)
             {
                 JsonPrinter.PrintJsonResult(new CliRunPayload
                 {

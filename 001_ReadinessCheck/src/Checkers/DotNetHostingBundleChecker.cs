@@ -597,10 +597,10 @@ namespace ReadinessCheck.Checkers
 
             response.EnsureSuccessStatusCode();
 
-            await using Stream inputStream =
+            using Stream inputStream =
                 await response.Content.ReadAsStreamAsync();
 
-            await using FileStream outputStream = new FileStream(
+            using FileStream outputStream = new FileStream(
                 destinationFile,
                 FileMode.Create,
                 FileAccess.Write,

@@ -310,8 +310,8 @@ namespace ReadinessCheck.Checkers
                 {
                     response.EnsureSuccessStatusCode();
 
-                    await using (var source = await response.Content.ReadAsStreamAsync())
-                    await using (var destination = new FileStream(
+                    using (var source = await response.Content.ReadAsStreamAsync())
+                    using (var destination = new FileStream(
                         installerPath,
                         FileMode.Create,
                         FileAccess.Write,

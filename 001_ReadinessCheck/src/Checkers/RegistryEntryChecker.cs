@@ -8,7 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Application = ReadinessCheck.Helper.Application;
 
 namespace ReadinessCheck.Checkers
 {
@@ -145,7 +144,6 @@ namespace ReadinessCheck.Checkers
                 using var dialog = new FolderBrowserDialog
                 {
                     Description = Strings.InstallationDirectoryPleaseSelectFolder,
-                    UseDescriptionForTitle = true,
                     ShowNewFolderButton = false
                 };
 

@@ -33,7 +33,6 @@ public static class ConfigurationResolver
         catch (Exception ex)
         {
             Logger.Warn(ex, "[CONFIG] config.json could not be read, defaults are used.");
-            model = new ConfigurationModel();
         }
 
         return new ConfigurationService(ApplyCommandLine(model, opt));

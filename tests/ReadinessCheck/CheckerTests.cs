@@ -43,6 +43,7 @@ public class RegistryInputTests
 
         Assert.Equal((true, 100), (matching.Passed, matching.Progress));
         Assert.StartsWith($"BasisPfad {folder.Path} found in the registry", matching.Message);
+        Assert.EndsWith(@"\SOFTWARE\Omikron\PrinoZo 4\BasisPfad).", matching.Message);
         Assert.Equal((true, 75, "No registry entry was found for /srv/elsewhere: an update is not possible there."), (other.Passed, other.Progress, other.Message));
         Assert.Equal((true, 75, "No registry entry was found: an update is not possible."), (otherLine.Passed, otherLine.Progress, otherLine.Message));
         Assert.Equal((true, 100), (newInstall.Passed, newInstall.Progress));

@@ -102,7 +102,7 @@ public class FixFlowTests
     }
 
     [Fact]
-    public void NewInstallPathRunsTheChecksThatReadItAgain()
+    public void WarningRegistryRowOffersTheFolderDialogAndANewInstallPathRunsTheChecksAgain()
     {
         using var folder = new TempFolder();
         var missing = Path.Combine(folder.Path, "missing");
@@ -112,6 +112,20 @@ public class FixFlowTests
         });
         Wait(form.RunChecksAsync());
         Assert.Equal("The installation directory was not found.", form.Rows()[0][3]);
+        Assert.Equal(("Warning", "Fix", ""), (form.Rows()[4][1], form.Rows()[4][4], form.Rows()[3][4]));
+
+        // the folder dialog runs on the window's own thread; Cancel in it changes nothing
+        string? dialog = null;
+        void CancelDialog(object? sender, EventArgs e)
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form) is not { } open) return;
+            dialog = open.Text + (open.InvokeRequired || form.InvokeRequired ? " on another thread" : "");
+            open.Close();
+        }
+        Application.Idle += CancelDialog;
+        try { Wait(form.FixAsync(4)); }
+        finally { Application.Idle -= CancelDialog; }
+        Assert.Equal(("Browse For Folder", "No folder was selected."), (dialog, Message(form)));
 
         form.InstallPath.TrySetInitialPath(folder.Path, true);
 

@@ -87,7 +87,7 @@ namespace ReadinessCheck.Checkers
                     {
                         if (string.Equals(TrimLeadingSeparators(item.BasisPfad), expectedRoot, StringComparison.OrdinalIgnoreCase))
                         {
-                            item.FullRegistryPath = _registry.BuildRegistryDisplayPath(item.SubKey, item.BasisPfad);
+                            item.FullRegistryPath = _registry.BuildRegistryDisplayPath(item.SubKey, "BasisPfad");
                             match = item;
                             break;
                         }

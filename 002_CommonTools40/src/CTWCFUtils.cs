@@ -193,10 +193,12 @@ namespace CommonTools40 {
             return infos;
         }
 
-        // Mono's System.ServiceModel lacks three of the properties read below: they are read where the runtime has them
+        // Mono's System.ServiceModel lacks three of the properties read below and leaves ExtendedProtectionPolicy null:
+        // they are read where the runtime has them
         private static string PropertyText(object element, string name) {
             System.Reflection.PropertyInfo property = element.GetType().GetProperty(name);
-            return property == null ? "n/a" : property.GetValue(element, null).ToString();
+            object value = property == null ? null : property.GetValue(element, null);
+            return value == null ? "n/a" : value.ToString();
         }
 
         /// <summary>
@@ -220,6 +222,7 @@ namespace CommonTools40 {
                 // all details
                 foreach (System.ServiceModel.Channels.BindingElement element in binding.CreateBindingElements())
                 {
+                    strTmp = string.Empty;
                     if (element is System.ServiceModel.Channels.HttpTransportBindingElement)
                     {
                         // HttpTransport
@@ -230,7 +233,7 @@ namespace CommonTools40 {
                             e.AuthenticationScheme.ToString(),
                             e.BypassProxyOnLocal.ToString(),
                             e.DecompressionEnabled.ToString(),
-                            e.ExtendedProtectionPolicy.ToString(),
+                            PropertyText(e, "ExtendedProtectionPolicy"),
                             e.HostNameComparisonMode.ToString(),
                             e.KeepAliveEnabled.ToString(),
                             e.ManualAddressing.ToString(),
@@ -258,7 +261,7 @@ namespace CommonTools40 {
                             e.AuthenticationScheme.ToString(),
                             e.BypassProxyOnLocal.ToString(),
                             e.DecompressionEnabled.ToString(),
-                            e.ExtendedProtectionPolicy.ToString(),
+                            PropertyText(e, "ExtendedProtectionPolicy"),
                             e.HostNameComparisonMode.ToString(),
                             e.KeepAliveEnabled.ToString(),
                             e.ManualAddressing.ToString(),
@@ -306,7 +309,7 @@ namespace CommonTools40 {
                     { 
                         // Binary
                         System.ServiceModel.Channels.BinaryMessageEncodingBindingElement e = element as System.ServiceModel.Channels.BinaryMessageEncodingBindingElement;
-                        strTmp = "  <textMessageEncoding ";
+                        strTmp = "  <binaryMessageEncoding ";
                         strTmp += String.Format("maxReadPoolSize=\"{0}\", maxSessionSize=\"{1}\", maxWritePoolSize=\"{2}\", messageVersion=\"{3}\"",
                             e.MaxReadPoolSize.ToString(),
                             e.MaxSessionSize.ToString(),
@@ -332,7 +335,7 @@ namespace CommonTools40 {
                     { 
                         // Mtom
                         System.ServiceModel.Channels.MtomMessageEncodingBindingElement e = element as System.ServiceModel.Channels.MtomMessageEncodingBindingElement;
-                        strTmp = "  <textMessageEncoding ";
+                        strTmp = "  <mtomMessageEncoding ";
                         strTmp += String.Format("maxBufferSize=\"{0}\", maxReadPoolSize=\"{1}\", maxWritePoolSize=\"{2}\", messageVersion=\"{3}\", writeEncoding=\"{4}\"",
                             e.MaxBufferSize.ToString(),
                             e.MaxReadPoolSize.ToString(),

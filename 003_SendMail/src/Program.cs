@@ -344,7 +344,7 @@ namespace SendMail
                             else
                             {
                                 pattern = ("CC: ");
-                                positionOfPattern = line.IndexOf(pattern);
+                                positionOfPattern = line.IndexOf("BCC: ") > -1 ? -1 : line.IndexOf(pattern); // a BCC line is not a CC line
 
                                 if (positionOfPattern > -1)
                                 {

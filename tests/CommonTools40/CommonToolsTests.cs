@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using CommonTools40;
 using Xunit;
 
@@ -113,7 +114,13 @@ public class WcfConfigTests
 
         Assert.Equal("Large", binding.Name);
         Assert.Equal(1048576, binding.MaxReceivedMessageSize);
-        Assert.Contains("<Large>", CTWCFUtils.GetWCFBindingInfo(binding));
+        var large = CTWCFUtils.GetWCFBindingInfo(binding);
+        Assert.StartsWith("<Large>", large);
+        Assert.Contains("<binaryMessageEncoding ", large);
+        Assert.Single(Regex.Matches(large, "<readerQuotas "));
+        var plain = CTWCFUtils.GetWCFBindingInfo(CTWCFConfig.GetBinding(path, "Plain"));
+        Assert.Contains("<httpTransport ", plain);
+        Assert.EndsWith("</Plain>", plain);
         Assert.Null(CTWCFConfig.GetBinding(path, "Unknown"));
         Assert.Null(CTWCFConfig.GetBinding(folder.File("missing.config"), "Large"));
     }

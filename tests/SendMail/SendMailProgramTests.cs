@@ -97,6 +97,7 @@ public class SendMailProgramTests
 
         Assert.Equal(0, ReturnValue(run));
         Assert.Equal(new[] { "first@example.test", "second@example.test", "third@example.test" }, server.Recipients);
+        Assert.DoesNotContain("third@example.test", server.Data);
         Assert.Contains("name=Report.txt", server.Data);
         Assert.Contains("name=Summary.txt", server.Data);
         Assert.Contains("notes.txt", server.Data);

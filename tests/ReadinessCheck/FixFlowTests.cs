@@ -67,8 +67,11 @@ public class FixFlowTests
     public void FixResultIsShownAndTheCheckRunsAgain()
     {
         using var registry = new TestRegistry();
-        using var form = WindowWithResults((new DotNetFrameworkChecker(), false));
+        using var form = WindowWithResults((new EdgeChromiumChecker(), true), (new DotNetFrameworkChecker(), false));
         registry.Set(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 528040);
+        // the user sorts the rows by name: the .NET Framework row comes first
+        var grid = form.Find<DataGridView>("checksGrid");
+        grid.Sort(grid.Columns[0], System.ComponentModel.ListSortDirection.Ascending);
 
         Wait(form.FixAsync(0));
 

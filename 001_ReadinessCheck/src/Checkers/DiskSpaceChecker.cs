@@ -216,12 +216,12 @@ namespace ReadinessCheck.Checkers
                             FileName = "ms-settings:storagesense",
                             UseShellExecute = true
                         };
-                        Process.Start(psi);
+                        Process.Start(psi)?.Dispose();
                         return FixResultModel.Ok(Strings.DiskSpaceOpenedWindwosStorageSettings);
                     }
                     catch
                     {
-                        Process.Start("cleanmgr.exe");
+                        Process.Start("cleanmgr.exe")?.Dispose();
                         return FixResultModel.Ok(Strings.DiskSpaceOpenedDiskCleanup);
                     }
                 });

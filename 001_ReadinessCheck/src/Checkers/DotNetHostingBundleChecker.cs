@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -650,6 +651,12 @@ namespace ReadinessCheck.Checkers
         {
             try
             {
+                // the signature must match the file's contents, not only carry a certificate
+                if (!IsAuthenticodeSignatureValid(installerPath))
+                {
+                    return false;
+                }
+
                 X509Certificate? certificate =
                     X509Certificate.CreateFromSignedFile(installerPath);
 
@@ -686,6 +693,74 @@ namespace ReadinessCheck.Checkers
 
                 return false;
             }
+        }
+
+        /// <summary>Whether the file's Authenticode signature is valid for its contents (WinVerifyTrust).</summary>
+        private static bool IsAuthenticodeSignatureValid(string path)
+        {
+            WinTrustFileInfo file = new WinTrustFileInfo
+            {
+                StructSize = Marshal.SizeOf<WinTrustFileInfo>(),
+                FilePath = path
+            };
+
+            IntPtr filePointer = Marshal.AllocHGlobal(file.StructSize);
+
+            try
+            {
+                Marshal.StructureToPtr(file, filePointer, false);
+
+                WinTrustData data = new WinTrustData
+                {
+                    StructSize = Marshal.SizeOf<WinTrustData>(),
+                    UiChoice = 2, // no UI
+                    UnionChoice = 1, // a file
+                    FileInfo = filePointer
+                };
+
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(filePointer);
+                Marshal.FreeHGlobal(filePointer);
+            }
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 =
+            new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(
+            IntPtr hwnd,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid actionId,
+            ref WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int StructSize;
+            public string FilePath;
+            public IntPtr FileHandle;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public int UiChoice;
+            public int RevocationChecks;
+            public int UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public int ProviderFlags;
+            public int UiContext;
+            public IntPtr SignatureSettings;
         }
 
         private static bool IsSameReleaseVersion(

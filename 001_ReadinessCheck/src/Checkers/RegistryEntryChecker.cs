@@ -148,8 +148,8 @@ namespace ReadinessCheck.Checkers
                 };
 
                 // if possible start there
-                dialog.SelectedPath = Directory.Exists(_installPathProvider.CurrentPath)
-                    ? _installPathProvider.CurrentPath
+                dialog.SelectedPath = Directory.Exists(_installPathProvider?.CurrentPath)
+                    ? _installPathProvider!.CurrentPath
                     : string.Empty;
 
                 if (dialog.ShowDialog() != DialogResult.OK ||
@@ -175,10 +175,10 @@ namespace ReadinessCheck.Checkers
                     {
                         var normalized = TrimLeadingSeparators(match.BasisPfad);
                         // Neuen Pfad an den ObservableService übergeben
-                        _installPathProvider.TrySetInitialPath(normalized, true);
+                        _installPathProvider?.TrySetInitialPath(normalized, true);
                         Logger.Info("[CHECKER] RegistryEntryChecker registry match found for '{0}'", chosen);
                         return Task.FromResult(FixResultModel.Ok(
-                          string.Format(CultureInfo.CurrentUICulture, Strings.RegistryEntryFoundBasisPfad, match.BasisPfad, match.View.ToString() + "\\\\" + match.SubKey)));
+                          string.Format(CultureInfo.CurrentUICulture, Strings.RegistryEntryFoundBasisPfad, match.BasisPfad, _registry.BuildRegistryDisplayPath(match.SubKey, "BasisPfad"))));
                     }
                     else
                     {

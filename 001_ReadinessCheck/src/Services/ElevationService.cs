@@ -1,4 +1,5 @@
-using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using ReadinessCheck.Helper;
 
 namespace ReadinessCheck.Services;
@@ -17,11 +18,12 @@ public class ElevationService
     {
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
 
-        var exe = Assembly.GetEntryAssembly()?.Location;
+        var exe = Application.ExecutablePath;
         return !string.IsNullOrEmpty(exe) && ElevationHelper.TryRunElevated(exe!, arguments, false, out _);
     }
 
-    /// <summary>The arguments as one command line, quoted where they hold blanks.</summary>
+    /// <summary>The arguments as one command line, quoted where they are empty or hold blanks or quotes, as Windows splits it again.</summary>
     public string ReconstructArgs(string[] args) =>
-        string.Join(" ", (args ?? []).Select(a => a.IndexOfAny([' ', '\t']) >= 0 && !a.Contains('"') ? "\"" + a + "\"" : a));
+        string.Join(" ", (args ?? []).Select(a => a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a
+            : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\""));
 }

@@ -27,6 +27,6 @@ namespace CommonTools40
         internal static extern int GetPrivateProfileString(string lpSection, string lpKeyName, string lpDefault, StringBuilder lpReturnString, int nSize, string lpFileName);
 
         [DllImport(@"KERNEL32.DLL", CallingConvention = CallingConvention.StdCall, ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "GetPrivateProfileStringW")]
-        internal static extern int GetPrivateProfileString(string lpSection, string lpKeyName, string lpDefault, string lpReturnString, int nSize, string lpFileName);
+        internal static extern int GetPrivateProfileString(string lpSection, string lpKeyName, string lpDefault, [Out] char[] lpReturnString, int nSize, string lpFileName);
     }
 }

@@ -20,7 +20,13 @@ namespace CommonTools40 {
                         }
                         catch {
                             path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assemblyString), assemblyName.Name + ".dll");
-                            af = Assembly.ReflectionOnlyLoadFrom(path);
+                            try {
+                                af = Assembly.ReflectionOnlyLoadFrom(path);
+                            }
+                            catch (Exception ex) {
+                                af = null;
+                                CTTrace.WriteLine(CTTraceLevel.Error, tdv + 1, String.Format("AssemblyReflectionOnlyLoadFrom({0}, dependency: {1}), EXCEPTION:{2}", assemblyString, path, ex.ToString()));
+                            }
                             CTTrace.WriteLine(CTTraceLevel.Event, tdv + 1, String.Format("AssemblyReflectionOnlyLoadFrom({0}, dependency: ReflectionOnlyLoad({1})={2}", assemblyString, path, (af != null) ? "TRUE" : "FALSE"));
                         }
                     }
@@ -33,8 +39,13 @@ namespace CommonTools40 {
             // show all types in the assemblyString
             if (a != null & showTypes) {
                 CTTrace.WriteLine(CTTraceLevel.Event, tdv + 1, String.Format("Types found in assembly {0}:", assemblyString));
-                foreach (Type t in a.GetTypes()) {
-                    CTTrace.WriteLine(CTTraceLevel.Event, tdv + 2, String.Format("{0}", t.Namespace + "." + t.Name));
+                try {
+                    foreach (Type t in a.GetTypes()) {
+                        CTTrace.WriteLine(CTTraceLevel.Event, tdv + 2, String.Format("{0}", t.Namespace + "." + t.Name));
+                    }
+                }
+                catch (Exception ex) {
+                    CTTrace.WriteLine(CTTraceLevel.Error, tdv + 1, String.Format("AssemblyReflectionOnlyLoad({0}), show types EXCEPTION:{1}", assemblyString, ex.ToString()));
                 }
             }
             return a;
@@ -97,7 +108,7 @@ namespace CommonTools40 {
                 CTTrace.WriteLine(CTTraceLevel.Event, tdv + 1, String.Format("AssemblyGetMethod(...): LoadFrom({0}).GetType({1})={2}", assemblyName, nameSpace + "." + className, (myType != null) ? "TRUE" : "FALSE"));
                 if (myType != null) {
                     obj = Activator.CreateInstance(myType);
-                    CTTrace.WriteLine(CTTraceLevel.Event, TDV + 1, String.Format("AssembyGetMethod(...): Activator.CreateInstance(type)={0}", (obj != null) ? "TRUE" : "FALSE"));
+                    CTTrace.WriteLine(CTTraceLevel.Event, tdv + 1, String.Format("AssembyGetMethod(...): Activator.CreateInstance(type)={0}", (obj != null) ? "TRUE" : "FALSE"));
                     method = myType.GetMethod(methodName);
                     ret = (method != null);
 
@@ -129,14 +140,14 @@ namespace CommonTools40 {
                                     foreach (MemberInfo member in type.GetMethods()) {
                                         if (member.MemberType == MemberTypes.Method) {
                                             string args = String.Empty;
-                                            foreach (ParameterInfo par in type.GetMethod(member.Name.ToString()).GetParameters()) {
+                                            foreach (ParameterInfo par in ((MethodInfo)member).GetParameters()) {
                                                 if (String.IsNullOrEmpty(args)) {
                                                     args = String.Format("{0} {1}", par.Name.ToString(), par.ParameterType.ToString());
                                                 } else {
                                                     args = String.Format("{0}, {1} {2}", args, par.Name.ToString(), par.ParameterType.ToString());
                                                 }
                                             }
-                                            CTTrace.WriteLine(CTTraceLevel.Event, tdv + 4, String.Format("{0} method {1}({2})", (member.ReflectedType.IsPublic == true) ? "public" : "non public", member.Name.ToString(), args));
+                                            CTTrace.WriteLine(CTTraceLevel.Event, tdv + 4, String.Format("{0} method {1}({2})", (((MethodInfo)member).IsPublic == true) ? "public" : "non public", member.Name.ToString(), args));
                                         }
                                     }
                                 }
@@ -183,6 +194,7 @@ namespace CommonTools40 {
                 if (OperationContext.Current != null) {
                     System.ServiceModel.Channels.RemoteEndpointMessageProperty property =
                         OperationContext.Current.IncomingMessageProperties[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name] as System.ServiceModel.Channels.RemoteEndpointMessageProperty;
+                    infos = String.Format("Remote address:{0}:{1}", property.Address, property.Port); // kept when the name lookup fails
                     System.Net.IPHostEntry hostEntry = System.Net.Dns.GetHostEntry(property.Address);
                     infos = String.Format("Remote address:{0}({1}):{2}", hostEntry.HostName, property.Address, property.Port);
                 }
@@ -394,7 +406,7 @@ namespace CommonTools40 {
                         // ReliableSessionBindingElement
                         System.ServiceModel.Channels.ReliableSessionBindingElement e = element as System.ServiceModel.Channels.ReliableSessionBindingElement;
                         strTmp = "  <reliableSession ";
-                        strTmp += String.Format("acknowledgementInterval=\"{0}\", flowControlEnabled=\"{1}\", inactivityTimeout=\"{2}\", maxPendingChannels=\"{3}\", maxRetryCount=\"{4}\", maxTransferWindowSize=\"{5}\", ordered=\"{6}\", reliableMessagingVersion:\"{7}\"",
+                        strTmp += String.Format("acknowledgementInterval=\"{0}\", flowControlEnabled=\"{1}\", inactivityTimeout=\"{2}\", maxPendingChannels=\"{3}\", maxRetryCount=\"{4}\", maxTransferWindowSize=\"{5}\", ordered=\"{6}\", reliableMessagingVersion=\"{7}\"",
                             e.AcknowledgementInterval.ToString(),
                             e.FlowControlEnabled.ToString(),
                             e.InactivityTimeout.ToString(),

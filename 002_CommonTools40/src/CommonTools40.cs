@@ -110,6 +110,11 @@ namespace CommonTools40
                 string sFileName = string.Empty;
 
                 m_LastErrorCode = 0; m_LastErrorText = String.Empty;
+                if (m_IsTraceFileOpen) // opened again: the previous file and mutex are released first
+                {
+                    Close();
+                    m_SyncTraceFile.Close();
+                }
                 // 25.11.09, ok
                 sFileName = traceData.TraceFileName;
                 // 02.07.2013, ok
@@ -260,7 +265,7 @@ namespace CommonTools40
             if (len == -1)
                 ii = data.Length;
             else
-                ii = len;
+                ii = Math.Min(len, data.Length);
 
             for (i = 0; i < ii; i += 16)
             {
@@ -304,7 +309,7 @@ namespace CommonTools40
             string bld = string.Empty;
 
             StringBuilder buffer = new StringBuilder("        ", 72);
-            for (i = 0; i < len; i++)
+            for (i = 0; i < len && i < bdata.Length; i++)
             {
                 buffer.Insert(column * 3, string.Format("{0:X2} ", (int)bdata[i]));
                 chars = Convert.ToChar(bdata[i]).ToString();
@@ -542,7 +547,7 @@ namespace CommonTools40
                     if (coll.ConfiguredBindings.Count > 0)
                     {
                         CTTrace.WriteLine(CTTraceLevel.Event, TDV, string.Format("  Binding: name:{0}", coll.ConfiguredBindings[0].Name));
-                        binding = ResolveServiceModelBinding(coll, bindingName);
+                        binding = ResolveServiceModelBinding(coll, bindingName) ?? binding;
                     }
                 }
             }
@@ -741,7 +746,7 @@ namespace CommonTools40
         //---------------------------------------------------------
         static Binding CreateWsHttpsBinding()
         {
-            return new WSHttpBinding();
+            return new WSHttpBinding(SecurityMode.Transport);
         }
         //---------------------------------------------------------
         static Binding CreateMexHttpBinding()

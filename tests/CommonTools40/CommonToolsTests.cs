@@ -90,6 +90,16 @@ public class TraceFileTests
 
         Assert.Equal(kept + "new" + Environment.NewLine, File.ReadAllText(folder.File("default.ptk")));
     }
+
+    [Fact]
+    public void HexViewShowsAtMostTheBytesThereAre()
+    {
+        var data = new byte[] { 0x41, 0x42, 0x0A };
+
+        Assert.Equal("41 42 0A " + new string(' ', 39) + "\tAB." + new string(' ', 13) + "\r\n", CTTrace.HexView(data, 100));
+        Assert.Equal(CTTrace.HexView(data, -1), CTTrace.HexView(data, 100));
+        Assert.Equal("", CTTrace.DumpBytes(data, 100));
+    }
 }
 
 public class WcfConfigTests
@@ -130,8 +140,35 @@ public class WcfConfigTests
     {
         var tcp = Assert.IsType<NetTcpBinding>(CTWCFConfig.GetBindingByAddress("net.tcp://host:808/service", false));
         Assert.Equal(25 * 1024 * 1024, tcp.MaxReceivedMessageSize);
-        Assert.IsType<WSHttpBinding>(CTWCFConfig.GetBindingByAddress("http://host/service", false));
+        Assert.Equal("http", Assert.IsType<WSHttpBinding>(CTWCFConfig.GetBindingByAddress("http://host/service", false)).Scheme);
+        Assert.Equal("https", CTWCFConfig.GetBindingByAddress("https://host/service", false).Scheme);
         Assert.Equal("https", CTWCFConfig.GetBindingByAddress("https://host/mex", true).Scheme);
         Assert.Throws<Exception>(() => CTWCFConfig.GetBindingByAddress("ftp://host/service", false));
+    }
+}
+
+public class AssemblyTests
+{
+    [Fact]
+    public void AssemblyWhoseTypesCannotLoadIsStillReturned()
+    {
+        // an assembly in the program's folder whose base class lives in an assembly that is not there
+        using var folder = new TempFolder();
+        var name = "Derived" + Guid.NewGuid().ToString("N");
+        var derived = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".dll");
+        using var compiler = new Microsoft.CSharp.CSharpCodeProvider();
+        var parameters = new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = folder.File(name + "Base.dll") };
+        Assert.Empty(compiler.CompileAssemblyFromSource(parameters, "public class B {}").Errors);
+        parameters = new System.CodeDom.Compiler.CompilerParameters([folder.File(name + "Base.dll")], derived);
+        Assert.Empty(compiler.CompileAssemblyFromSource(parameters, "public class D : B {}").Errors);
+
+        try
+        {
+            Assert.Equal(name, CTWCFUtils.AssemblyReflectionOnlyLoad(name, true, 1)?.GetName().Name);
+        }
+        finally
+        {
+            File.Delete(derived);
+        }
     }
 }

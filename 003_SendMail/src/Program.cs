@@ -60,7 +60,7 @@ namespace SendMail
 
                 String pattern = (".MAIL.ATTACHMENT.");
                 int posAttachmentMarker = System.IO.Path.GetFileName(fileName.ToUpper()).IndexOf(pattern);
-                if (posAttachmentMarker == 4)
+                if (posAttachmentMarker > -1)
                 {
                     // Got it!
                     String fileNameOrig = System.IO.Path.GetFileName(fileName);
@@ -154,7 +154,7 @@ namespace SendMail
 
             try
             {
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage(); // disposes its attachments too
                 
                 mail.From = new MailAddress(progPara.from);
                 if (!String.IsNullOrEmpty(progPara.to))
@@ -256,6 +256,12 @@ namespace SendMail
                             }
                                
                         }
+                        else
+                        {
+                            // too short for a byte order mark
+                            reqEncoding = System.Text.Encoding.UTF8;
+                            body = System.IO.File.ReadAllText(progPara.body, reqEncoding);
+                        }
 
                         mail.BodyEncoding = reqEncoding;
                         mail.Body = body;
@@ -325,7 +331,7 @@ namespace SendMail
                         String pattern = ("To: ");
                         int positionOfPattern = 0;
 
-                        StreamReader readFile = new StreamReader(progPara.listOfRecipients);
+                        using StreamReader readFile = new StreamReader(progPara.listOfRecipients);
                         while ((line = readFile.ReadLine()) != null)
                         {
                             pattern = ("To: ");
@@ -398,7 +404,7 @@ namespace SendMail
                     {
 
                         // Read line from file
-                        StreamReader readFile = new StreamReader(progPara.listOfAttachments);
+                        using StreamReader readFile = new StreamReader(progPara.listOfAttachments);
                         while ((line = readFile.ReadLine()) != null)
                         {
                             if (File.Exists(line))
@@ -430,7 +436,7 @@ namespace SendMail
                 ServicePointManager.ServerCertificateValidationCallback
                      = new RemoteCertificateValidationCallback(RemoteServerCertificateValidationCallback);
 
-                SmtpClient client = new SmtpClient(progPara.smtpServer, progPara.smtpPort);
+                using SmtpClient client = new SmtpClient(progPara.smtpServer, progPara.smtpPort);
 
                 try
                 {

@@ -52,6 +52,7 @@ public class SendMailProgramTests
         new object[] { Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("Grüße")).ToArray(), "", "text/plain; charset=utf-8", "\uFEFFGrüße" },
         new object[] { Encoding.GetEncoding(28591).GetBytes("Grüße ANSI"), "", "text/plain; charset=us-ascii", "Gr??e ANSI" },
         new object[] { Encoding.GetEncoding(28591).GetBytes("Grüße ANSI"), "[Options]\nConvertASCIIToUTF8=TRUE\n", "text/plain; charset=utf-8", "Gr??e ANSI" },
+        new object[] { Encoding.ASCII.GetBytes("Hi"), "", "text/plain; charset=utf-8", "Hi" },
     };
 
     [Theory]
@@ -86,7 +87,7 @@ public class SendMailProgramTests
     {
         using var folder = new TempFolder();
         using var server = new SmtpListener();
-        var attachment = folder.File("ABCD.MAIL.ATTACHMENT.Report.txt", "report");
+        var attachment = folder.File("Quarterly.MAIL.ATTACHMENT.Report.txt", "report");
         var listed = folder.File("WXYZ.MAIL.ATTACHMENT.001.Summary.txt", "summary");
         var plain = folder.File("notes.txt", "notes");
         var attachments = folder.File("attachments.lst", listed + "\n" + plain + "\n" + folder.File("missing.txt") + "\n");

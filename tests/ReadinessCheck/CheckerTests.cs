@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using global::ReadinessCheck.Checkers;
+using global::ReadinessCheck.Helper;
 using global::ReadinessCheck.Models;
 using global::ReadinessCheck.Services;
 using Xunit;
@@ -174,4 +175,8 @@ public class FolderAndProcessRuleTests
         Assert.Equal((CliExitCode.Error, true, "OpenServices"), (decision.ExitCode, decision.OpenUi, decision.RequiredAction));
         Assert.StartsWith(message, decision.Message);
     }
+
+    [Fact]
+    public void ElevatedProgramThatDoesNotEndInTimeIsGivenUp() =>
+        Assert.False(ElevationHelper.StartProcess("sleep", "10", true, 500, out _, out _, out _));
 }

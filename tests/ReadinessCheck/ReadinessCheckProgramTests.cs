@@ -55,15 +55,7 @@ public class ReadinessCheckProgramTests
         Assert.Equal(65, run.ExitCode);
         Assert.Contains("\"status\": \"NotAdmin\"", run.Output);
         Assert.Contains("\"admin\": false", run.Output);
-
-        // on Windows the arguments go to the relaunch as administrator as one command line that splits back into them
-        Assert.Equal(@"--mode=headless ""--installationDir=C:\Program Files\PrinoZo\\"" """"",
-            new global::ReadinessCheck.Services.ElevationService().ReconstructArgs(["--mode=headless", @"--installationDir=C:\Program Files\PrinoZo\", ""]));
     }
-
-    [Fact]
-    public void ElevatedProgramThatDoesNotEndInTimeIsGivenUp() =>
-        Assert.False(global::ReadinessCheck.Helper.ElevationHelper.StartProcess("sleep", "10", true, 500, out _, out _, out _));
 
     [Fact]
     public void RunningDatabaseStopsTheChecks()

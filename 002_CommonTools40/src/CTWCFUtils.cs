@@ -137,17 +137,17 @@ namespace CommonTools40 {
                                     else
                                         CTTrace.WriteLine(CTTraceLevel.Event, tdv + 3, String.Format("{0}   (namespace:{1}):", type.Name.ToString(), type.FullName));
 
-                                    foreach (MemberInfo member in type.GetMethods()) {
+                                    foreach (MethodInfo member in type.GetMethods()) {
                                         if (member.MemberType == MemberTypes.Method) {
                                             string args = String.Empty;
-                                            foreach (ParameterInfo par in ((MethodInfo)member).GetParameters()) {
+                                            foreach (ParameterInfo par in member.GetParameters()) {
                                                 if (String.IsNullOrEmpty(args)) {
                                                     args = String.Format("{0} {1}", par.Name.ToString(), par.ParameterType.ToString());
                                                 } else {
                                                     args = String.Format("{0}, {1} {2}", args, par.Name.ToString(), par.ParameterType.ToString());
                                                 }
                                             }
-                                            CTTrace.WriteLine(CTTraceLevel.Event, tdv + 4, String.Format("{0} method {1}({2})", (((MethodInfo)member).IsPublic == true) ? "public" : "non public", member.Name.ToString(), args));
+                                            CTTrace.WriteLine(CTTraceLevel.Event, tdv + 4, String.Format("{0} method {1}({2})", (member.IsPublic == true) ? "public" : "non public", member.Name.ToString(), args));
                                         }
                                     }
                                 }

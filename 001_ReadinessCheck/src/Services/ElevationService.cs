@@ -19,7 +19,7 @@ public class ElevationService
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
 
         var exe = Application.ExecutablePath;
-        return !string.IsNullOrEmpty(exe) && ElevationHelper.TryRunElevated(exe!, arguments, false, out _);
+        return !string.IsNullOrEmpty(exe) && ElevationHelper.TryRunElevated(exe, arguments, false, out _);
     }
 
     /// <summary>The arguments as one command line, quoted where they are empty or hold blanks or quotes, as Windows splits it again.</summary>

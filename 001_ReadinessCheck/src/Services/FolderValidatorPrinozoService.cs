@@ -9,12 +9,12 @@ public sealed class FolderValidatorPrinozoService : IFolderValidatorPrinozoServi
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-    public FolderValidationService Validate(string rootPath, IPrinoZoFolder profile)
+    public FolderValidationResult Validate(string rootPath, IPrinoZoFolder profile)
     {
         // root-missing special case
         if (string.IsNullOrWhiteSpace(rootPath) || !Directory.Exists(rootPath))
         {
-            return FolderValidationService.Fail(rootPath ?? string.Empty, profile.ProductName, ["<root-missing>"], []);
+            return FolderValidationResult.Fail(rootPath ?? string.Empty, profile.ProductName, ["<root-missing>"], []);
         }
 
         var missingDirs = new List<string>();
@@ -40,13 +40,13 @@ public sealed class FolderValidatorPrinozoService : IFolderValidatorPrinozoServi
 
         if (missingDirs.Count == 0 && missingFiles.Count == 0)
         {
-            return FolderValidationService.Ok(rootPath, profile.ProductName);
+            return FolderValidationResult.Ok(rootPath, profile.ProductName);
         }
 
-        return FolderValidationService.Fail(rootPath, profile.ProductName, missingDirs, missingFiles);
+        return FolderValidationResult.Fail(rootPath, profile.ProductName, missingDirs, missingFiles);
     }
 
-    public FolderValidationService DetectAndValidate(string rootPath, params IPrinoZoFolder[] candidates)
+    public FolderValidationResult DetectAndValidate(string rootPath, params IPrinoZoFolder[] candidates)
     {
         Logger.Info($"[SERVICE] FolderValidatorPrinozoService attempt to detect and validate: '{rootPath}'");
         
@@ -55,7 +55,7 @@ public sealed class FolderValidatorPrinozoService : IFolderValidatorPrinozoServi
             candidates = [ new PrinoZoFolder(), new PrinoZoTransferFolder() ];
         }
 
-        FolderValidationService? best = null;
+        FolderValidationResult? best = null;
         var bestScore = int.MaxValue;
 
         foreach (var c in candidates)
@@ -71,7 +71,7 @@ public sealed class FolderValidatorPrinozoService : IFolderValidatorPrinozoServi
             }
         }
 
-        return best ?? FolderValidationService.Fail(rootPath ?? string.Empty, "<unknown>", ["<root-missing>"], []);
+        return best ?? FolderValidationResult.Fail(rootPath ?? string.Empty, "<unknown>", ["<root-missing>"], []);
     }
 
     private static string NormalizeRel(string rel)

@@ -4,8 +4,8 @@ namespace ReadinessCheck.Services.Interface
 {
     public interface IFolderValidatorPrinozoService
     {
-        FolderValidationService Validate(string rootPath, IPrinoZoFolder profile);
+        FolderValidationResult Validate(string rootPath, IPrinoZoFolder profile);
 
-        FolderValidationService DetectAndValidate(string rootPath, params IPrinoZoFolder[] candidates);
+        FolderValidationResult DetectAndValidate(string rootPath, params IPrinoZoFolder[] candidates);
     }
 }

@@ -3,7 +3,7 @@ namespace ReadinessCheck.Services;
 /// <summary>
 /// Result of validating a folder against a PrinoZo installation profile.
 /// </summary>
-public class FolderValidationService
+public class FolderValidationResult
 {
     public string RootPath { get; private set; } = string.Empty;
 
@@ -15,10 +15,10 @@ public class FolderValidationService
 
     public List<string> MissingFiles { get; private set; } = [];
 
-    public static FolderValidationService Ok(string rootPath, string productName) =>
+    public static FolderValidationResult Ok(string rootPath, string productName) =>
         new() { RootPath = rootPath, ProductName = productName, IsValid = true };
 
-    public static FolderValidationService Fail(string rootPath, string productName, IEnumerable<string> missingDirectories, IEnumerable<string> missingFiles) =>
+    public static FolderValidationResult Fail(string rootPath, string productName, IEnumerable<string> missingDirectories, IEnumerable<string> missingFiles) =>
         new()
         {
             RootPath = rootPath,

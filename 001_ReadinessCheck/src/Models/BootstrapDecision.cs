@@ -18,8 +18,8 @@ namespace ReadinessCheck.Models
 
         public List<(IRequirementChecker Checker, RequirementCheckModel Result)>? Results { get; set; }
 
-        public static BootstrapDecision Show(CliExitCode code, string message, string? nextForm = null) =>
-            new() { OpenUi = true, ExitCode = code, Message = message, RequiredAction = nextForm };
+        public static BootstrapDecision Show(CliExitCode code, string message, string? requiredAction = null) =>
+            new() { OpenUi = true, ExitCode = code, Message = message, RequiredAction = requiredAction };
 
         public static BootstrapDecision Exit(CliExitCode code) => new() { OpenUi = false, ExitCode = code };
     }

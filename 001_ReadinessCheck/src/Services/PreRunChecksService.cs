@@ -42,7 +42,7 @@ public sealed class PreRunChecksService
             return BootstrapDecision.Show(
                 CliExitCode.Error,
                 message,
-                nextForm: "OpenServices");
+                requiredAction: nameof(DiagnosticFeatureKey.OpenServices));
         }
 
         // 2) mct_db.exe running? → Stop PrinoZo_Transfer / MCT
@@ -58,7 +58,7 @@ public sealed class PreRunChecksService
             return BootstrapDecision.Show(
                 CliExitCode.Error,
                 message,
-                nextForm: "OpenServices");
+                requiredAction: nameof(DiagnosticFeatureKey.OpenServices));
         }
 
         _log.Info($"[PRERUN] No running service database was found.");
@@ -77,8 +77,8 @@ public sealed class PreRunChecksService
             return BootstrapDecision.Show(
                 CliExitCode.Error,
                 message,
-                nextForm: "OpenServices");
-        };
+                requiredAction: nameof(DiagnosticFeatureKey.OpenServices));
+        }
 
         // 4) Everything is fine. Run checks.
         _log.Info($"[PRERUN] no service/process running was found.");

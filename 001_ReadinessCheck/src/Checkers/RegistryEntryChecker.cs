@@ -45,7 +45,7 @@ namespace ReadinessCheck.Checkers
             _registry = registry ?? throw new ArgumentNullException(nameof(registry));
             _productLine = productLine;
             _installationMode = installMode;
-            _expectedInstallationDir = TrimLeadingSeparators(expectedInstallationDir);
+            _expectedInstallationDir = TrimTrailingSeparators(expectedInstallationDir);
             _installPathProvider = installPathProvider;
         }
 
@@ -70,7 +70,7 @@ namespace ReadinessCheck.Checkers
 
                 if (_installPathProvider != null && _installPathProvider.HasManualSelection)
                 {
-                    expectedRoot = TrimLeadingSeparators(_installPathProvider.CurrentPath);
+                    expectedRoot = TrimTrailingSeparators(_installPathProvider.CurrentPath);
                     Logger.Info("[CHECKER] RegistryEntryChecker expected path from provider (manual): '{0}'", expectedRoot);
                 }
                 else if (!string.IsNullOrWhiteSpace(_expectedInstallationDir))
@@ -85,7 +85,7 @@ namespace ReadinessCheck.Checkers
                     RegistryBasisPfad match = null;
                     foreach (var item in all)
                     {
-                        if (string.Equals(TrimLeadingSeparators(item.BasisPfad), expectedRoot, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(TrimTrailingSeparators(item.BasisPfad), expectedRoot, StringComparison.OrdinalIgnoreCase))
                         {
                             item.FullRegistryPath = _registry.BuildRegistryDisplayPath(item.SubKey, "BasisPfad");
                             match = item;
@@ -158,14 +158,14 @@ namespace ReadinessCheck.Checkers
                     return Task.FromResult(FixResultModel.Fail(Strings.InstallationDirectoryUserCanceled));
                 }
 
-                var chosen = TrimLeadingSeparators(dialog.SelectedPath);
+                var chosen = TrimTrailingSeparators(dialog.SelectedPath);
                 if (!string.IsNullOrWhiteSpace(chosen))
                 {
                     var all = _registry.GetAllBasisPfad(_productLine);
                     RegistryBasisPfad match = null;
                     foreach (var item in all)
                     {
-                        if (string.Equals(TrimLeadingSeparators(item.BasisPfad), chosen, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(TrimTrailingSeparators(item.BasisPfad), chosen, StringComparison.OrdinalIgnoreCase))
                         {
                             match = item;
                             break;
@@ -173,7 +173,7 @@ namespace ReadinessCheck.Checkers
                     }
                     if (match != null)
                     {
-                        var normalized = TrimLeadingSeparators(match.BasisPfad);
+                        var normalized = TrimTrailingSeparators(match.BasisPfad);
                         // Neuen Pfad an den ObservableService übergeben
                         _installPathProvider?.TrySetInitialPath(normalized, true);
                         Logger.Info("[CHECKER] RegistryEntryChecker registry match found for '{0}'", chosen);
@@ -199,7 +199,7 @@ namespace ReadinessCheck.Checkers
             }
         }
 
-        private static string TrimLeadingSeparators(string path)
+        private static string TrimTrailingSeparators(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return string.Empty;
             return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);

@@ -16,15 +16,15 @@ namespace ReadinessCheck.Checkers
         private readonly ISystemFeatureService _featureService;
         private static readonly string[] RequiredFeatures =
         [
-            "IIS-WebServer",
-            "IIS-ManagementConsole",
-            "IIS-ManagementService",
-            "IIS-WebServerManagementTools",
-            "IIS-CustomLogging",
-            "IIS-HttpTracing",
-            "IIS-LoggingLibraries",
-            "IIS-RequestMonitor",
-            "IIS-HttpCompressionStatic"
+            WindowsFeatureIds.IisWebServer,
+            WindowsFeatureIds.IisManagementConsole,
+            WindowsFeatureIds.IisManagementService,
+            WindowsFeatureIds.IisManagementTools,
+            WindowsFeatureIds.IisCustomLogging,
+            WindowsFeatureIds.IisHttpTracing,
+            WindowsFeatureIds.IisLoggingLibraries,
+            WindowsFeatureIds.IisRequestMonitor,
+            WindowsFeatureIds.IisHttpCompressionStatic
         ];
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();

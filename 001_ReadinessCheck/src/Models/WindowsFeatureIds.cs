@@ -14,6 +14,6 @@ namespace ReadinessCheck.Models
         public const string IisHttpTracing = "IIS-HttpTracing";
         public const string IisLoggingLibraries = "IIS-LoggingLibraries";
         public const string IisRequestMonitor = "IIS-RequestMonitor";
-        public const string IisHttpCompressionStat = "IIS-HttpCompressionStatic";
+        public const string IisHttpCompressionStatic = "IIS-HttpCompressionStatic";
     }
 }

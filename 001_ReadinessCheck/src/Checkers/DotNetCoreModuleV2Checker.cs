@@ -42,11 +42,11 @@ namespace ReadinessCheck.Checkers
                     var res = new RequirementCheckModel { Progress = 5 };
 
                     // 1) Is the global module registered?
-                    var isInstalled = IsAspNetModuleInstalled("AspNetCoreModuleV2");
+                    var isInstalled = IsAspNetModuleInstalled(ModuleName);
                     res.Progress = 70;
 
                     // 2) Check if image points to an existing file (helps critical “modulename is incorrect”)
-                    var libraryPresent = isInstalled ? DllExistsIfImageIsSet("AspNetCoreModuleV2") : false;
+                    var libraryPresent = isInstalled && DllExistsIfImageIsSet(ModuleName);
                     res.Progress = 75;
 
                     if (isInstalled && libraryPresent)
@@ -92,7 +92,7 @@ namespace ReadinessCheck.Checkers
                 return await Task.Run(() =>
                 {
                     // Early exit: if already installed and dll exists, nothing to do
-                    if (IsAspNetModuleInstalled("AspNetCoreModuleV2") && DllExistsIfImageIsSet("AspNetCoreModuleV2"))
+                    if (IsAspNetModuleInstalled(ModuleName) && DllExistsIfImageIsSet(ModuleName))
                     {
                         return FixResultModel.Ok(Strings.DotNetV2AspNetCoreModuleIsAlreadyInstalledAndTheBackingDllIsPresent);
                     }
@@ -127,7 +127,7 @@ namespace ReadinessCheck.Checkers
                     catch { }
 
                     // Final revalidation
-                    if (IsAspNetModuleInstalled("AspNetCoreModuleV2") && DllExistsIfImageIsSet("AspNetCoreModuleV2"))
+                    if (IsAspNetModuleInstalled(ModuleName) && DllExistsIfImageIsSet(ModuleName))
                     {
                         return FixResultModel.Ok(Strings.DotNetV2HasBeenInstalledAndDllWasFound);
                     }
@@ -145,7 +145,7 @@ namespace ReadinessCheck.Checkers
             }
         }
 
-        public static bool IsAspNetModuleInstalled(string moduleName = "AspNetCoreModuleV2")
+        public static bool IsAspNetModuleInstalled(string moduleName = ModuleName)
         {
             try
             {

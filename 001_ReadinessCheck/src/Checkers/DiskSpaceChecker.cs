@@ -22,7 +22,7 @@ namespace ReadinessCheck.Checkers
 
         public bool CanFix => false;
 
-        public System.String FixInformationMessage => System.String.Empty;
+        public string FixInformationMessage => string.Empty;
 
         public bool RequiresElevationForFix => false;
 
@@ -281,14 +281,14 @@ namespace ReadinessCheck.Checkers
 
         private static string ResolveDriveRoot(string anyPath)
         {
-            if (System.String.IsNullOrEmpty(anyPath))
+            if (string.IsNullOrEmpty(anyPath))
             {
                 return null;
             }
             try
             {
                 var full = Path.GetPathRoot(anyPath);
-                if (System.String.IsNullOrEmpty(full))
+                if (string.IsNullOrEmpty(full))
                 {
                     return null;
                 }
@@ -307,7 +307,7 @@ namespace ReadinessCheck.Checkers
             try
             {
                 string[] files;
-                try { files = Directory.GetFiles(path); } catch { files = System.Array.Empty<string>(); }
+                try { files = Directory.GetFiles(path); } catch { files = Array.Empty<string>(); }
                 foreach (var f in files)
                 {
                     try
@@ -319,7 +319,7 @@ namespace ReadinessCheck.Checkers
                 }
 
                 string[] subdirs;
-                try { subdirs = Directory.GetDirectories(path); } catch { subdirs = System.Array.Empty<string>(); }
+                try { subdirs = Directory.GetDirectories(path); } catch { subdirs = Array.Empty<string>(); }
                 foreach (var d in subdirs)
                 {
                     try { total += GetDirectorySizeSafe(d); } catch { }

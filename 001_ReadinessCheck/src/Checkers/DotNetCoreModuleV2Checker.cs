@@ -22,7 +22,7 @@ namespace ReadinessCheck.Checkers
 
         public bool CanFix => true;
 
-        public System.String FixInformationMessage => System.String.Empty;
+        public string FixInformationMessage => string.Empty;
 
         public bool RequiresElevationForFix => true;
 
@@ -206,9 +206,9 @@ namespace ReadinessCheck.Checkers
                 Path.Combine(baseDir, "Prerequisites")
             };
 
-            var searchedDirs = new System.Collections.Generic.List<string>();
-            var foundFiles = new System.Collections.Generic.List<string>();
-            var errors = new System.Collections.Generic.List<string>();
+            var searchedDirs = new List<string>();
+            var foundFiles = new List<string>();
+            var errors = new List<string>();
 
             foreach (var dir in searchDirs.Distinct(StringComparer.OrdinalIgnoreCase))
             {

@@ -22,7 +22,7 @@ namespace ReadinessCheck.Checkers
 
         public bool CanFix => true;
 
-        public System.String FixInformationMessage => System.String.Empty;
+        public string FixInformationMessage => string.Empty;
 
         public bool RequiresElevationForFix => false;
 

@@ -232,10 +232,10 @@ namespace ReadinessCheck.Checkers
             }
         }
 
-        private string ResolvePreferredPath(out bool fromRegistry, out bool fromProvider)
+        private string ResolvePreferredPath(out bool fromRegistry, out bool manualSelected)
         {
             fromRegistry = false;
-            fromProvider = false;
+            manualSelected = false;
             Logger.Info("[PATH] DiskSpaceChecker provider instance hash={0} type={1}", _installPathProvider == null ? 0 : _installPathProvider.GetHashCode(), _installPathProvider == null ? "(null)" : _installPathProvider.GetType().FullName);
             // 1) Provider path has priority (new installation STEP 1/2, customized legacy path)
             if (_installPathProvider != null)
@@ -246,7 +246,7 @@ namespace ReadinessCheck.Checkers
                     if (!string.IsNullOrWhiteSpace(p))
                     {
                         Logger.Info("[SERVICE] received currentPath '" + p + "'");
-                        fromProvider = _installPathProvider.HasManualSelection;
+                        manualSelected = _installPathProvider.HasManualSelection;
 						try { return Path.GetFullPath(p); } catch { return p; }
                     }
                 }
@@ -270,7 +270,7 @@ namespace ReadinessCheck.Checkers
                         fromRegistry = true;
                         var norm = Path.GetFullPath(p);
                         Logger.Info("[SERVICE] basisPfad taken from registry '" + norm + "'");
-                        try { return norm; } catch { return p; }
+                        return norm;
                     }
                 }
                 catch { }

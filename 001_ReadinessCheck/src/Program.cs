@@ -78,7 +78,7 @@ namespace ReadinessCheck
                 logger.Info("[BOOT] Running mode resolved as '{0}' (source={1})", opt.Mode, source);
 
                 // ------------------------------------------------------------
-                // 3) Precheck + wizard (new structure)
+                // 3) Precheck + wizard
                 // ------------------------------------------------------------
                 PreRunChecksService prechecker = new PreRunChecksService();
                 IConfigurationService resolvedConfig = ConfigurationResolver.ResolveEffective(opt);
@@ -171,7 +171,7 @@ namespace ReadinessCheck
         }
 
         // ============================================================
-        // NEW helpers (Decision-based)
+        // Helpers
         // ============================================================
         private static int ShowUiFromDecision(CliOptions opt, BootstrapDecision decision)
         {
@@ -188,7 +188,6 @@ namespace ReadinessCheck
             IConfigurationService? configService = null;
             try
             {
-                bool modeFromCli = opt.Setup.AdminMode;
                 configService = ConfigurationResolver.ResolveForGui(opt, modeFromCli: true);
             }
             catch (Exception exCfg)
@@ -274,9 +273,9 @@ namespace ReadinessCheck
                 SetupOptions = opt.Setup
             };
 
-            var dummyConfig = new ConfigurationService();
+            var defaultConfig = new ConfigurationService();
 
-            var mainForm = new MainForm(dummyConfig, model);
+            var mainForm = new MainForm(defaultConfig, model);
             System.Windows.Forms.Application.Run(mainForm);
 
             return Exit.SetAndReturn(mainForm.FinalExitCode);

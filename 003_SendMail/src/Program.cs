@@ -91,8 +91,8 @@ namespace SendMail
         public static System.Text.Encoding DetectFileEncoding(System.IO.Stream fileStream)
         {
 
-            System.Text.Encoding utf8EncodingVar = Encoding.GetEncoding("utf-8", new EncoderExceptionFallback(), new DecoderExceptionFallback());
-            System.IO.StreamReader reader = new StreamReader(fileStream, utf8EncodingVar, true, 1024); // net40 has no leaveOpen: the reader is not disposed, so the stream stays open
+            System.Text.Encoding utf8Encoding = Encoding.GetEncoding("utf-8", new EncoderExceptionFallback(), new DecoderExceptionFallback());
+            System.IO.StreamReader reader = new StreamReader(fileStream, utf8Encoding, true, 1024); // net40 has no leaveOpen: the reader is not disposed, so the stream stays open
             {
                 try
                 {
@@ -515,10 +515,10 @@ namespace SendMail
                     var extDataConfigMgr = new CSendMailExternalConfigData();
                     extDataConfigMgr.Init();
 
-                    var extDataRecord = extDataConfigMgr.GetConfigData();
+                    var extDataReturnCode = extDataConfigMgr.GetConfigData();
                     CommonTools40.CTTrace.WriteLine(CommonTools40.CTTraceLevel.Info, 1,
                         String.Format("GetConfigData()={0},Username:{1}, Password:{2}, ReplyAddress:{3}",
-                        extDataRecord, extDataConfigMgr.SmtpUserName,
+                        extDataReturnCode, extDataConfigMgr.SmtpUserName,
                         String.IsNullOrEmpty(extDataConfigMgr.SmtpPassword) ? String.Empty : "********",
                         extDataConfigMgr.ReplyToAddress));
 

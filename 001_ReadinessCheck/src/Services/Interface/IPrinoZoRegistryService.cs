@@ -9,7 +9,7 @@ namespace ReadinessCheck.Services.Interface
         // Backwards compatible: returns the first match across product lines (Mcc, then Mct)
         bool TryGetBasisPfad(out string basisPfad, out string usedSubKey);
 
-        // New: product-line aware query
+        // Product-line aware query
         bool TryGetBasisPfad(ProductLine productLine, out string basisPfad, out string usedSubKey);
 
         // Returns all BasisPfad values for the product line and how they are found in the registry
